@@ -70,7 +70,7 @@ namespace Autodesk.LightboxDB
                     IReferencesRepository rfr = Lightbox.GetReferencesRepository(strProjectName);
                     if (null != rfr)
                     {
-                        int nRefId = rfr.FindReferenceId(strExternalItemId, strExternalProjectId);
+                        int nRefId = rfr.FindReferenceId(strExternalProjectId, strExternalItemId);
                         // Any negative reference id means no reference is stored for this model.
                         if (nRefId > -1)
                         {

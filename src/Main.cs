@@ -94,6 +94,9 @@ namespace Autodesk.LightboxDB
             // FailureDefinition creation is expected to happen there.
             RvtFailureMessages.Register();
 
+            LightboxClientManager.GetInstance().UIProxy = new UIProxyImpl();
+            BIM360ExternalDataTypeServer.LightboxProxy = LightboxProxyImpl.Instance;
+
             return ExternalDBApplicationResult.Succeeded;
         }
 
@@ -123,6 +126,7 @@ namespace Autodesk.LightboxDB
 
             Autodesk.Revit.DB.LightboxClientManager.GetInstance().DeregisterStorageHelper();
             Autodesk.Revit.DB.LightboxClientManager.GetInstance().DeregisterLighboxClientCallback();
+            BIM360ExternalDataTypeServer.LightboxProxy = null;
 
             return ExternalDBApplicationResult.Succeeded;
         }

@@ -47,7 +47,7 @@ namespace Autodesk.LightboxDB
             IReferencesRepository referencesRepo = Engine.GetReferencesRepository(strProjectName);
             if (null != referencesRepo)
             {
-                int nRefId = referencesRepo.FindReferenceId(strExternalItemId, strExternalProjectId);
+                int nRefId = referencesRepo.FindReferenceId(strExternalProjectId, strExternalItemId);
                 if (nRefId > -1)
                 {
                     using (var uow = new UnitOfWork(strProjectName))

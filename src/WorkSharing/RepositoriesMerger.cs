@@ -7,6 +7,7 @@ using LightboxCore;
 using LightboxCore.Model;
 using LightboxCore.Repository;
 using Newtonsoft.Json;
+using Reference = LightboxCore.Model.Reference;
 
 namespace Autodesk.LightboxDB.WorkSharing
 {
