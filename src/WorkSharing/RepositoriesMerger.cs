@@ -475,14 +475,16 @@ namespace Autodesk.LightboxDB.WorkSharing
 
                 if (null != egInCentral)
                 {
-                    _egMod.Add(egInCentral);
+                    _egMod.Add(egAdd);
                 }
                 else
                 {
+                    // Add gives the group its central id, so the stored id is taken first.
+                    int idStored = egAdd.Id;
                     ElementsGroup egRes = _elemsGroupsCentral.Add(egAdd);
                     // Unlike references, the remap entry is added even when the ids are equal;
                     // such an entry maps an id onto itself and changes nothing.
-                    if (null != egRes) { elemsGroupsIdsRemap.Add(egAdd.Id, egRes.Id); }
+                    if (null != egRes) { elemsGroupsIdsRemap.Add(idStored, egRes.Id); }
                 }
             }
 
@@ -492,10 +494,11 @@ namespace Autodesk.LightboxDB.WorkSharing
 
                 if (null == egInCentral)
                 {
+                    int idStored = egMod.Id;
                     egInCentral = _elemsGroupsCentral.Add(egMod);
-                    if (null != egInCentral && egMod.Id != egInCentral.Id)
+                    if (null != egInCentral && idStored != egInCentral.Id)
                     {
-                        elemsGroupsIdsRemap.Add(egMod.Id, egInCentral.Id);
+                        elemsGroupsIdsRemap.Add(idStored, egInCentral.Id);
                     }
                 }
                 else if (egInCentral.Id != egMod.Id)
