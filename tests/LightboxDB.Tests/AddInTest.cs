@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Autodesk.LightboxDB;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Newtonsoft.Json;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -66,6 +69,11 @@ namespace LightboxDB.Tests
         /// <summary>The document's stored repository of that name, as key to value, or null.</summary>
         protected static GenericRepo Stored(Document doc, string repoName) =>
             GenericRepoLocalStorage.GetGenericRepoLocalStorage(doc).GetRepoData(repoName);
+
+        /// <summary>The entities stored under that repository name (by default T's full repository).</summary>
+        protected static List<T> StoredEntities<T>(Document doc, string repoName = null) =>
+            (Stored(doc, repoName ?? RevitRepoStorageHelper.GetRepoName<T>()) ?? Enumerable.Empty<KeyValuePair<string, string>>())
+                .Select(kv => JsonConvert.DeserializeObject<T>(kv.Value)).ToList();
 
         /// <summary>Associates an analytical member with a wall through the callback; returns (analytical, physical).</summary>
         protected (Element Analytical, Element Physical) Associated(Document doc)

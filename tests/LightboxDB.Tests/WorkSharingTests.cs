@@ -48,10 +48,6 @@ namespace LightboxDB.Tests
             return savedCopy;
         }
 
-        private static List<T> StoredEntities<T>(Document doc, string repoName) =>
-            (Stored(doc, repoName) ?? Enumerable.Empty<KeyValuePair<string, string>>())
-                .Select(kv => Newtonsoft.Json.JsonConvert.DeserializeObject<T>(kv.Value)).ToList();
-
         [Fact]
         public void LocalChangesAreListedAndASyncMergesThemIntoCentralThenClearsThem()
         {
