@@ -18,9 +18,9 @@ namespace LightboxDB.Tests
 
             // The updater's deletion trigger: deleting an associated element drops the association.
             var doc = Open(new Document());
-            var (analytical, physical) = Associated(doc);
+            var (_, physical) = Associated(doc);
             Delete(doc, physical.Id);
-            Assert.Empty(Callback.GetLocalCounterpartIdsForLocalElement(doc, analytical.Id));
+            Assert.Empty(StoredEntities<LightboxCore.Model.Association>(doc));
 
             // The UI proxy reaches the host's UI object.
             var ui = new RecordingUI();
