@@ -4,6 +4,7 @@ using System.Linq;
 using Autodesk.LightboxDB;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using LightboxCoreImpl.UnitOfWork;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -65,6 +66,16 @@ namespace LightboxDB.Tests
         }
 
         protected static string ProjectId(Document doc) => RevitRepoStorageHelper.GetOrCreateLightboxProjectId(doc);
+
+        /// <summary>Makes changes in the document's Lightbox project and commits them as the add-in does.</summary>
+        protected static void Commit(Document doc, Action<string> change)
+        {
+            using (var uow = new UnitOfWork(ProjectId(doc), RevitRepoStorageHelper.Instance))
+            {
+                change(ProjectId(doc));
+                uow.Commit();
+            }
+        }
 
         /// <summary>The document's stored repository of that name, as key to value, or null.</summary>
         protected static GenericRepo Stored(Document doc, string repoName) =>

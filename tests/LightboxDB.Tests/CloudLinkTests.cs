@@ -8,7 +8,6 @@ using Autodesk.Revit.DB.Events;
 using LightboxCore;
 using LightboxCore.Model;
 using LightboxCoreImpl;
-using LightboxCoreImpl.UnitOfWork;
 using Xunit;
 using Reference = LightboxCore.Model.Reference;
 
@@ -32,12 +31,7 @@ namespace LightboxDB.Tests
         /// <summary>Associates a local element with an element of the linked model, under the link's reference.</summary>
         private static void Associate(Document doc, string model, string externalId, Element local)
         {
-            string projectId = ProjectId(doc);
-            using (var uow = new UnitOfWork(projectId, RevitRepoStorageHelper.Instance))
-            {
-                Assert.NotNull(AssociationsRepoHelper.AddAssociation(projectId, new Association(externalId, ReferenceId(doc, model), local.Id.ToString(), -1, 0)));
-                uow.Commit();
-            }
+            Commit(doc, p => Assert.NotNull(AssociationsRepoHelper.AddAssociation(p, new Association(externalId, ReferenceId(doc, model), local.Id.ToString(), -1, 0))));
         }
 
         /// <summary>An element of the linked model, shown in the document through the link.</summary>
@@ -77,11 +71,7 @@ namespace LightboxDB.Tests
             // Without associations the reference and its change records go at once.
             var plain = Open(new Document());
             Element plainLink = AddCloudLink(plain, "removed-plain");
-            using (var uow = new UnitOfWork(ProjectId(plain), RevitRepoStorageHelper.Instance))
-            {
-                Engine.GetChangesRepository(ProjectId(plain)).Add(new ChangeInfo { ReferenceId = ReferenceId(plain, "removed-plain"), ExternalId = "e1", ChangeType = ChangeTypeEnum.eAdded });
-                uow.Commit();
-            }
+            Commit(plain, p => Engine.GetChangesRepository(p).Add(new ChangeInfo { ReferenceId = ReferenceId(plain, "removed-plain"), ExternalId = "e1", ChangeType = ChangeTypeEnum.eAdded }));
             Assert.Single(StoredEntities<ChangeInfo>(plain));
             App.RaiseExternalDataInstanceRemovingFromDocument(plain, plainLink.Id);
             Assert.Empty(StoredEntities<Reference>(plain));

@@ -8,7 +8,6 @@ using Autodesk.Revit.DB;
 using LightboxCore;
 using LightboxCore.Model;
 using LightboxCore.Repository;
-using LightboxCoreImpl.UnitOfWork;
 using Xunit;
 using Reference = LightboxCore.Model.Reference;
 
@@ -22,16 +21,6 @@ namespace LightboxDB.Tests
 
         private static IReferencesRepository Refs(string p) => Engine.GetReferencesRepository(p);
         private static IAssociationsRepository Assocs(string p) => Engine.GetAssociationsRepository(p);
-
-        /// <summary>Makes changes in the document's Lightbox project and commits them as the add-in does.</summary>
-        private static void Commit(Document doc, Action<string> change)
-        {
-            using (var uow = new UnitOfWork(ProjectId(doc), RevitRepoStorageHelper.Instance))
-            {
-                change(ProjectId(doc));
-                uow.Commit();
-            }
-        }
 
         /// <summary>The host's sync to central; returns the storage it saved as the central copy's.</summary>
         private GenericRepoLocalStorage Sync(Document doc, GenericRepoLocalStorage central, bool saved = true, params ElementId[] deletedInCentral)
