@@ -169,6 +169,7 @@ namespace Autodesk.LightboxDB
                             // Clearing the list, rather than removing the entry, makes the next
                             // Execute fall through to removing the document from the pending map.
                             prData.Associations.Clear();
+                            ExternalDataInstanceInfoCache.Remove(doc, prData.EDITypeId, prData.EDIInstanceId);
                         }
                     }
                     uow.Commit();

@@ -40,7 +40,8 @@ namespace Autodesk.LightboxDB
 
     /// <summary>
     /// Static cache per document with two views of the same data: instance id to info, and type id
-    /// to its instance ids. Entries stay until RemoveAll is called for that document.
+    /// to its instance ids. An instance leaves it when it is removed from the document (for a
+    /// removal deferred to the user, once the resolution has run), and all go with RemoveAll.
     /// </summary>
     static class ExternalDataInstanceInfoCache
     {

@@ -178,6 +178,7 @@ namespace Autodesk.LightboxDB
                 // Remove association only if this is the last instance of Reference type (Revit allows having duplicate references)
                 HashSet<ElementId> ids = ExternalDataInstanceInfoCache.GetInstanceIds(e.Document, e.TypeId);
                 ExternalDataInstanceInfo info = null;
+                bool removalDeferred = false;
                 // The cache tells whether this instance belongs to the type; unknown instances are
                 // ignored because no cached project and item ids exist for them.
                 if ((null != ids) && (ids.Contains(e.InstanceId)))
@@ -207,6 +208,7 @@ namespace Autodesk.LightboxDB
                                             // With associations still linked, removal is deferred
                                             // to the updater instead of deleting the records here.
                                             AssociationsDynamicUpdater.AddAssociationsToRemove(e.Document, referenceId, associations, e.TypeId, e.InstanceId);
+                                            removalDeferred = true;
                                         }
                                         else
                                         {
@@ -231,6 +233,12 @@ namespace Autodesk.LightboxDB
                                 }
                             }
                         }
+                    }
+
+                    // A deferred removal leaves the cache in AssociationsDynamicUpdater.CompleteDeletion.
+                    if (!removalDeferred)
+                    {
+                        ExternalDataInstanceInfoCache.Remove(e.Document, e.TypeId, e.InstanceId);
                     }
                 }
             }

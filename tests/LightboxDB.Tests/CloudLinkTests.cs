@@ -68,21 +68,29 @@ namespace LightboxDB.Tests
         [Fact]
         public void RemovedCloudLinkDropsItsReferenceOrAsksBeforeDroppingItsAssociations()
         {
-            // Without associations the reference and its change records go at once.
+            // A model linked twice keeps its reference until its last instance goes; without
+            // associations the reference and its change records then go at once.
             var plain = Open(new Document());
+            Element plainFirst = AddCloudLink(plain, "removed-plain");
             Element plainLink = AddCloudLink(plain, "removed-plain");
             Commit(plain, p => Engine.GetChangesRepository(p).Add(new ChangeInfo { ReferenceId = ReferenceId(plain, "removed-plain"), ExternalId = "e1", ChangeType = ChangeTypeEnum.eAdded }));
             Assert.Single(StoredEntities<ChangeInfo>(plain));
+            App.RaiseExternalDataInstanceRemovingFromDocument(plain, plainFirst.Id);
+            Assert.Single(StoredEntities<Reference>(plain));
             App.RaiseExternalDataInstanceRemovingFromDocument(plain, plainLink.Id);
             Assert.Empty(StoredEntities<Reference>(plain));
             Assert.Empty(StoredEntities<ChangeInfo>(plain));
 
-            // With associations, the host deleting the link (and the elements that came through it)
-            // posts the failure; its resolution removes them and the reference.
+            // With associations, the host deleting the last link (and the elements that came through
+            // it) posts the failure; its resolution removes them and the reference.
             var doc = Open(new Document());
+            Element first = AddCloudLink(doc, "removed-associated");
             Element link = AddCloudLink(doc, "removed-associated");
             Element wall = Add(doc, BuiltInCategory.OST_Walls);
             Associate(doc, "removed-associated", "ext-1", wall);
+            App.RaiseExternalDataInstanceRemovingFromDocument(doc, first.Id);
+            Delete(doc, first.Id, LinkedElement(doc, first, "ext-1").Id);
+            Assert.Empty(doc.PostedFailures);
             App.RaiseExternalDataInstanceRemovingFromDocument(doc, link.Id);
             Assert.Single(StoredEntities<Association>(doc));
             Delete(doc, link.Id, LinkedElement(doc, link, "ext-1").Id);
@@ -95,18 +103,26 @@ namespace LightboxDB.Tests
             App.RaiseExternalDataTypeServerFailureResolutionExecuting(doc);
             Assert.Empty(StoredEntities<Association>(doc));
             Assert.Empty(StoredEntities<Reference>(doc));
+            // The resolved instance left the cache: a new link of the model goes with its removal.
+            App.RaiseExternalDataInstanceRemovingFromDocument(doc, AddCloudLink(doc, "removed-associated").Id);
+            Assert.Empty(StoredEntities<Reference>(doc));
 
             // An undo drops the pending removal: the resolution then removes nothing.
             var undone = Open(new Document());
             Element undoneLink = AddCloudLink(undone, "removed-undone");
             Associate(undone, "removed-undone", "ext-1", Add(undone, BuiltInCategory.OST_Walls));
+            // The link's instance element is kept here, as the host's undo would restore it.
             App.RaiseExternalDataInstanceRemovingFromDocument(undone, undoneLink.Id);
-            Delete(undone, undoneLink.Id, LinkedElement(undone, undoneLink, "ext-1").Id);
+            Delete(undone, LinkedElement(undone, undoneLink, "ext-1").Id);
             Assert.Single(undone.PostedFailures);
             App.RaiseDocumentChanged(undone, UndoOperation.TransactionUndone);
             App.RaiseExternalDataTypeServerFailureResolutionExecuting(undone);
             Assert.Single(StoredEntities<Association>(undone));
             Assert.Single(StoredEntities<Reference>(undone));
+            // The undone link stays cached, so removing it again asks again.
+            App.RaiseExternalDataInstanceRemovingFromDocument(undone, undoneLink.Id);
+            Delete(undone, LinkedElement(undone, undoneLink, "ext-1").Id);
+            Assert.Equal(2, undone.PostedFailures.Count);
         }
 
         [Fact]
