@@ -38,7 +38,7 @@ namespace Autodesk.LightboxDB
         }
 
         /// <summary>
-        /// Guards InstancesToUpdate while requests are queued and filled in by the async path.
+        /// Guards InstancesToUpdate while requests are queued, filled in by the async path and committed.
         /// </summary>
         private static readonly object _queueLock = new object();
         /// <summary>
@@ -198,15 +198,18 @@ namespace Autodesk.LightboxDB
         {
             InstanceUpdateData dataToUpdate = null;
 
-            Queue<InstanceUpdateData> qInstData;
-            if (Instance.InstancesToUpdate.TryGetValue(doc, out qInstData) && qInstData.Count > 0)
+            lock (_queueLock)
             {
-                InstanceUpdateData front = qInstData.Peek();
-                if (null != front.ChangesData && null != front.InstanceData)
+                Queue<InstanceUpdateData> qInstData;
+                if (Instance.InstancesToUpdate.TryGetValue(doc, out qInstData) && qInstData.Count > 0)
                 {
-                    InstanceUpdateData instanceUpdateData = qInstData.Dequeue();
-                    CommitChangedData(doc, instanceUpdateData, true);
-                    dataToUpdate = instanceUpdateData;
+                    InstanceUpdateData front = qInstData.Peek();
+                    if (null != front.ChangesData && null != front.InstanceData)
+                    {
+                        InstanceUpdateData instanceUpdateData = qInstData.Dequeue();
+                        CommitChangedData(doc, instanceUpdateData, true);
+                        dataToUpdate = instanceUpdateData;
+                    }
                 }
             }
 

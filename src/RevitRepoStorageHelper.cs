@@ -776,7 +776,7 @@ namespace Autodesk.LightboxDB
                 LightboxCoreImpl.UnitOfWork.ChangeSet invCs = cs.GetInverse();
                 // The inverse set is committed with bAddUndoInfo false, so undoing does not
                 // register a new undo item of its own.
-                CommitChanges(strLightboxProjectId, invCs, false);
+                bRet = CommitChanges(strLightboxProjectId, invCs, false);
             }
             return bRet;
         }

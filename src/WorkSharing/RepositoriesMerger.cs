@@ -21,7 +21,7 @@ namespace Autodesk.LightboxDB.WorkSharing
     /// <para/>
     /// 1: Read the central data and remove associations to elements deleted in other models
     /// <para/>
-    /// 2: Merge the local changes of references, rules sets, associations, changes and elements groups into the central data,
+    /// 2: Merge the local changes of rules sets, references, elements groups, associations and changes into the central data,
     /// updating the ids used by the local changes where central assigned different ones
     /// <para/>
     /// 3: Replace the local repositories with the merged central ones
@@ -86,7 +86,7 @@ namespace Autodesk.LightboxDB.WorkSharing
         /// Merges the local changes into the central data and stores the result as the current local data:
         /// 1: Read central data and remove associations to elements deleted in other models
         /// 2: Load the local changes (added, modified, deleted) for each object type
-        /// 3: Merge references, rules sets, associations, changes and elements groups into central, remapping the ids used by the local changes
+        /// 3: Merge rules sets, references, elements groups, associations and changes into central, remapping the ids used by the local changes
         /// 4: Replace the local repos with the merged central repos
         /// </summary>
         public void MergeIntoSelf(Document doc,  // Current doc
@@ -139,16 +139,22 @@ namespace Autodesk.LightboxDB.WorkSharing
                 LoadLocalChanges(out _ciAdd, out _ciMod, out _ciDel);
                 LoadLocalChanges(out _egAdd, out _egMod, out _egDel);
 
-                // The order matters: references and rules sets are merged first because their
-                // merges remap ids inside the local association and change records, and element
-                // groups remap ids in associations too; associations and changes are then taken
-                // into central with the remapped ids.
-                MergeReferences();
+                // The order matters: rules sets are merged first because their merge remaps ids
+                // inside the local reference and association records, references then remap ids
+                // inside the local association and change records, and element groups remap ids
+                // in associations too; associations and changes are then taken into central with
+                // the remapped ids.
                 MergeRulesSets();
+                MergeReferences();
+                // Associations deleted here leave central first, so a group deleted with them is
+                // not taken for one still in use.
+                _assocCentral.RemoveRange(_assocDel);
+                MergeElementsGroups();
                 MergeAssociations();
                 MergeChanges();
-                MergeElementsGroups();
             }
+
+            if (null == _localStorage) { return; } // Nothing is stored to clear or overwrite
 
             // Clearing the local repos before committing makes the merged central data replace the
             // local data rather than be added on top of it.
@@ -171,6 +177,8 @@ namespace Autodesk.LightboxDB.WorkSharing
         /// </summary>
         public void BackupLocalData(bool onlyChanges)
         {
+            if (null == _localStorage) { return; } // Nothing is stored to back up
+
             if (!onlyChanges)
             {
                 BackupLocalLBRepos();
@@ -184,6 +192,8 @@ namespace Autodesk.LightboxDB.WorkSharing
         /// </summary>
         public void HideLocalData(bool onlyChanges)
         {
+            if (null == _localStorage) { return; } // Nothing is stored to hide
+
             if (!onlyChanges)
             {
                 ResetLocalData();
@@ -402,8 +412,8 @@ namespace Autodesk.LightboxDB.WorkSharing
                 if (storedId != addId) { ids.Add(storedId, addId); }
             }
 
-            // Only associations hold a rules set id, so only the local association changes are
-            // rewritten.
+            // References and associations hold a rules set id, so the local reference and
+            // association changes are rewritten.
             RulesSetsIdsChanged_Local(ids);
         }
 
@@ -557,6 +567,21 @@ namespace Autodesk.LightboxDB.WorkSharing
 
         }
 
+        private void ReferenceIdsChanged_Local(IRepository<ElementsGroup> repo, Dictionary<int, int> refsIdsRemap)
+        {
+            if (null == repo || !repo.Any()) { return; }
+
+            foreach (ElementsGroup eg in repo)
+            {
+                if (refsIdsRemap.TryGetValue(eg.ReferenceId, out var newId))
+                {
+                    eg.ReferenceId = newId;
+                }
+
+            }
+
+        }
+
         private void ReferenceIdsChanged_Local(Dictionary<int, int> refsIdsRemap)
         {
             if (refsIdsRemap.Any())
@@ -567,6 +592,9 @@ namespace Autodesk.LightboxDB.WorkSharing
                 ReferenceIdsChanged_Local(_ciAdd, refsIdsRemap);
                 ReferenceIdsChanged_Local(_ciMod, refsIdsRemap);
                 ReferenceIdsChanged_Local(_ciDel, refsIdsRemap);
+                ReferenceIdsChanged_Local(_egAdd, refsIdsRemap);
+                ReferenceIdsChanged_Local(_egMod, refsIdsRemap);
+                ReferenceIdsChanged_Local(_egDel, refsIdsRemap);
             }
         }
 
@@ -597,10 +625,27 @@ namespace Autodesk.LightboxDB.WorkSharing
 
         }
 
+        private void RulesSetsIdsChanged_Local(IRepository<Reference> repo, Dictionary<int, int> rulesIdsRemap)
+        {
+            if (null == repo || !repo.Any()) { return; }
+
+            foreach (Reference reference in repo)
+            {
+                if (rulesIdsRemap.TryGetValue(reference.RulesSetId, out var newId))
+                {
+                    reference.RulesSetId = newId;
+                }
+
+            }
+
+        }
+
         private void RulesSetsIdsChanged_Local(Dictionary<int, int> rulesIdsRemap)
         {
             if (rulesIdsRemap.Any())
             {
+                RulesSetsIdsChanged_Local(_refAdd, rulesIdsRemap);
+                RulesSetsIdsChanged_Local(_refMod, rulesIdsRemap);
                 RulesSetsIdsChanged_Local(_assocAdd, rulesIdsRemap);
                 RulesSetsIdsChanged_Local(_assocMod, rulesIdsRemap);
                 RulesSetsIdsChanged_Local(_assocDel, rulesIdsRemap);

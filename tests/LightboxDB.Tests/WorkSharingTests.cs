@@ -97,6 +97,22 @@ namespace LightboxDB.Tests
         }
 
         [Fact]
+        public void ADocumentWithoutStorageSyncsWithTheCentralDataInMemory()
+        {
+            var centralDoc = Open(new Document());
+            var (analytical, _) = Associated(centralDoc);
+            var (_, deleted) = Associated(centralDoc);
+            var central = new GenericRepoLocalStorage(centralDoc.Storage);
+
+            var doc = Open(new Document { IsWorkshared = true, Storage = null });
+            Host.StorageHelper.MergeIntoSelf(doc, central, new HashSet<ElementId> { deleted.Id });
+            Host.StorageHelper.PrepareForSaveToCentral(doc);
+            Host.StorageHelper.SaveToCentralSucceeded(doc);
+
+            Assert.Equal(new[] { analytical.Id.ToString() }, Assocs(ProjectId(doc)).Select(a => a.LocalId));
+        }
+
+        [Fact]
         public void ExternalModeWritesTheSideFileOnSyncAndOpeningACopyReadsIt()
         {
             Application.DebugModes.Add("Lightbox_SaveCentralDataExternally");
@@ -192,13 +208,13 @@ namespace LightboxDB.Tests
             });
             var central = new GenericRepoLocalStorage(centralDoc.Storage);
 
-            // Here: m1 (1) and r1 (1) used by one association, the new m9 (2) by another.
+            // Here: m1 (1) and r1 (1) used by one association, the new m9 (2) by another; both references use r1.
             var doc = Open(new Document { IsWorkshared = true });
             Commit(doc, p =>
             {
-                Reference m1 = Refs(p).Add(new Reference { ProjectId = "hub", LineageId = "m1" });
                 RulesSet r1 = Engine.GetRulesSetRepository(p).Add(new RulesSet { Rules = { "r1" } });
-                Reference m9 = Refs(p).Add(new Reference { ProjectId = "hub", LineageId = "m9" });
+                Reference m1 = Refs(p).Add(new Reference { ProjectId = "hub", LineageId = "m1", RulesSetId = r1.Id });
+                Reference m9 = Refs(p).Add(new Reference { ProjectId = "hub", LineageId = "m9", RulesSetId = r1.Id });
                 Assocs(p).Add(new Association("e1", m1.Id, "10", r1.Id, 0));
                 Assocs(p).Add(new Association("e2", m9.Id, "11", -1, 0));
             });
@@ -211,22 +227,26 @@ namespace LightboxDB.Tests
             Assert.Equal(Refs(pid).FindReferenceId("hub", "m1"), toM1.ReferenceId);
             Assert.Equal(Engine.GetRulesSetRepository(pid).FindRulesSetId(new[] { "r1" }), toM1.RulesSetId);
             Assert.Equal(Refs(pid).FindReferenceId("hub", "m9"), toM9.ReferenceId);
+            int r1Id = Engine.GetRulesSetRepository(pid).FindRulesSetId(new[] { "r1" });
+            Assert.All(new[] { "m1", "m9" }, m => Assert.Equal(r1Id, Refs(pid).FindById(Refs(pid).FindReferenceId("hub", m)).RulesSetId));
         }
 
         [Fact]
         public void MergingMovesLocalGroupAssociationsOntoCentralElementsGroupIds()
         {
-            // Central: groups [1] (1) and [2, 3] (2) of reference m1.
+            // Central: groups [1] (1) and [2, 3] (2) of reference m1 (2), the latter the local side of an association with e2.
             var centralDoc = Open(new Document());
             Commit(centralDoc, p =>
             {
+                Refs(p).Add(new Reference { ProjectId = "hub", LineageId = "m0" });
                 Reference m1 = Refs(p).Add(new Reference { ProjectId = "hub", LineageId = "m1" });
                 Engine.GetElementsGroupsRepository(p).Add(new ElementsGroup { ReferenceId = m1.Id, ElementIds = { "1" } });
                 Engine.GetElementsGroupsRepository(p).Add(new ElementsGroup { ReferenceId = m1.Id, ElementIds = { "2", "3" } });
+                Assocs(p).Add(new Association("e2", m1.Id, "2", -1, 0) { IsLocalGroup = true });
             });
             var central = new GenericRepoLocalStorage(centralDoc.Storage);
 
-            // Here: groups [2, 3] (1), matching central's, and the new [4] (2), each the local side of an association.
+            // Here: m1 (1) with groups [2, 3] (1), matching central's, and the new [4] (2), each the local side of an association.
             var doc = Open(new Document { IsWorkshared = true });
             Commit(doc, p =>
             {
@@ -245,7 +265,32 @@ namespace LightboxDB.Tests
             Assert.Equal(3, groups.Count());
             int m1Id = Refs(pid).FindReferenceId("hub", "m1");
             Assert.Equal(groups.Find(m1Id, new[] { "2", "3" }).Id.ToString(), Assocs(pid).Single(a => a.ExternalId == "e1").LocalId);
-            Assert.Equal(groups.Find(m1Id, new[] { "4" }).Id.ToString(), Assocs(pid).Single(a => a.ExternalId == "e2").LocalId);
+            Assert.Equal(new[] { "2", groups.Find(m1Id, new[] { "4" }).Id.ToString() },
+                Assocs(pid).Where(a => a.ExternalId == "e2").Select(a => a.LocalId).OrderBy(x => x, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void AGroupDeletedWithItsAssociationLeavesCentral()
+        {
+            var doc = Open(new Document());
+            Commit(doc, p =>
+            {
+                Reference m1 = Refs(p).Add(new Reference { ProjectId = "hub", LineageId = "m1" });
+                ElementsGroup g = Engine.GetElementsGroupsRepository(p).Add(new ElementsGroup { ReferenceId = m1.Id, ElementIds = { "1" } });
+                Assocs(p).Add(new Association("e1", m1.Id, g.Id.ToString(), -1, 0) { IsLocalGroup = true });
+            });
+            doc.IsWorkshared = true;
+            var central = new GenericRepoLocalStorage(doc.Storage);
+            Commit(doc, p =>
+            {
+                Assocs(p).Remove(Assocs(p).Single());
+                Engine.GetElementsGroupsRepository(p).Remove(Engine.GetElementsGroupsRepository(p).Single());
+            });
+
+            Host.StorageHelper.MergeIntoSelf(doc, central, new HashSet<ElementId>());
+
+            Assert.Empty(Engine.GetElementsGroupsRepository(ProjectId(doc)));
+            Assert.Empty(Assocs(ProjectId(doc)));
         }
     }
 }
