@@ -225,9 +225,9 @@ namespace LightboxDB.Tests
             Association toM1 = Assocs(pid).Single(a => a.LocalId == "10");
             Association toM9 = Assocs(pid).Single(a => a.LocalId == "11");
             Assert.Equal(Refs(pid).FindReferenceId("hub", "m1"), toM1.ReferenceId);
-            Assert.Equal(Engine.GetRulesSetRepository(pid).FindRulesSetId(new[] { "r1" }), toM1.RulesSetId);
-            Assert.Equal(Refs(pid).FindReferenceId("hub", "m9"), toM9.ReferenceId);
             int r1Id = Engine.GetRulesSetRepository(pid).FindRulesSetId(new[] { "r1" });
+            Assert.Equal(r1Id, toM1.RulesSetId);
+            Assert.Equal(Refs(pid).FindReferenceId("hub", "m9"), toM9.ReferenceId);
             Assert.All(new[] { "m1", "m9" }, m => Assert.Equal(r1Id, Refs(pid).FindById(Refs(pid).FindReferenceId("hub", m)).RulesSetId));
         }
 
