@@ -339,9 +339,9 @@ namespace Autodesk.LightboxDB
                                         // associations in this model's local reference; otherwise
                                         // the element is the external side and the counterparts
                                         // are the local ids.
-                                        bool areAllElementIdsInRvtDoc = LightboxCore.AssociationsRepoHelper.ElementIsLocalInAssociation(
+                                        bool isElementLocalInAssociation = LightboxCore.AssociationsRepoHelper.ElementIsLocalInAssociation(
                                             lightboxProjectId, currAssoc, lbId, localProjectRefId);
-                                        if (areAllElementIdsInRvtDoc)
+                                        if (isElementLocalInAssociation)
                                         {
                                             if (localProjectRefId == currAssoc.ReferenceId) // local, so requested element is external 
                                             {
@@ -408,8 +408,8 @@ namespace Autodesk.LightboxDB
                     string origExtData = Autodesk.Revit.DB.ExternalDataTypeManager.GetOriginalExternalId(doc, elemRef);
                     if (!string.IsNullOrWhiteSpace(origExtData)) // the element is an external data link element
                     {
-                        int originalModelPhysicalFileLength;
-                        Utils.GetDataFor_Reference_ToExternalElement(doc, elemRef, out refId, out lbId, out originalModelPhysicalFileLength);
+                        int externalRefVer;
+                        Utils.GetDataFor_Reference_ToExternalElement(doc, elemRef, out refId, out lbId, out externalRefVer);
                         isElementExternal = true;
                     }
                     else
@@ -603,8 +603,8 @@ namespace Autodesk.LightboxDB
                         }
                         else // external data link element
                         {
-                            int originalModelPhysicalFileLength;
-                            Utils.GetDataFor_Reference_ToExternalElement(doc, elemRef, out refId, out elemRefLbId, out originalModelPhysicalFileLength);
+                            int externalRefVer;
+                            Utils.GetDataFor_Reference_ToExternalElement(doc, elemRef, out refId, out elemRefLbId, out externalRefVer);
                         }
 
                         var eAssocs = LightboxCore.AssociationsRepoHelper.GetAssociations(lightboxProjectId, elemRefLbId, refId);

@@ -52,7 +52,7 @@ namespace Autodesk.LightboxDB
             ChangesStatus status = null;
             if (null != doc && ElementId.InvalidElementId != linkInstanceId)
             {
-                string strProjectName = RevitRepoStorageHelper.GetOrCreateLightboxProjectId(doc);
+                string strLBProjectId = RevitRepoStorageHelper.GetOrCreateLightboxProjectId(doc);
 
                 ExternalDataInstance edi = null;
                 IDictionary<ElementId, ExternalDataInstance> instances = ExternalDataTypeManager.GetExternalDataInstances(doc, BIM360ExternalDataTypeServer.Id);
@@ -67,14 +67,14 @@ namespace Autodesk.LightboxDB
                     string strExternalProjectId = null;
                     ediProperties.TryGetValue(BIM360ExternalDataTypeServer.LinkProperties.HubId.ToString(), out strExternalProjectId);
 
-                    IReferencesRepository rfr = Lightbox.GetReferencesRepository(strProjectName);
+                    IReferencesRepository rfr = Lightbox.GetReferencesRepository(strLBProjectId);
                     if (null != rfr)
                     {
                         int nRefId = rfr.FindReferenceId(strExternalProjectId, strExternalItemId);
                         // Any negative reference id means no reference is stored for this model.
                         if (nRefId > -1)
                         {
-                            status = GetChangesStatusFromRepo(strProjectName, nRefId);
+                            status = GetChangesStatusFromRepo(strLBProjectId, nRefId);
                         }
                     }
                 }

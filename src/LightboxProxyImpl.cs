@@ -85,7 +85,7 @@ namespace Autodesk.LightboxDB
             // Changes are computed against the version of the incoming data.
             int targetVer = edi.GetVersion();
 
-            ChangeQueryResponse x = System.Threading.Tasks.Task.Run(async () =>
+            ChangeQueryResponse response = System.Threading.Tasks.Task.Run(async () =>
             {
                 var resp = await QueryChangesRequestHelper.Query(doc, edi, targetVer);
                 return resp;
@@ -95,8 +95,8 @@ namespace Autodesk.LightboxDB
             // change set is checked before committing.
             ChangesData dataToAdd = new ChangesData()
             {
-                Changes = x?.Changes,
-                RepoChanges = x?.RepoChanges
+                Changes = response?.Changes,
+                RepoChanges = response?.RepoChanges
             };
 
             dataToUpdate.ChangesData = dataToAdd;
@@ -119,12 +119,12 @@ namespace Autodesk.LightboxDB
 
             int targetVer = edi.GetVersion();
 
-            ChangeQueryResponse x = await QueryChangesRequestHelper.Query(doc, edi, targetVer);
+            ChangeQueryResponse response = await QueryChangesRequestHelper.Query(doc, edi, targetVer);
 
             ChangesData dataToAdd = new ChangesData()
             {
-                Changes = x?.Changes,
-                RepoChanges = x?.RepoChanges
+                Changes = response?.Changes,
+                RepoChanges = response?.RepoChanges
             };
 
             AddChangesData(doc, newReqId, dataToAdd);

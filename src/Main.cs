@@ -34,9 +34,9 @@ namespace Autodesk.LightboxDB
             if(Application.IsDebugModeSet("LinkCloudSvf"))
             {
                 //start doing stuff after Lightbox configuration is in place, and we're ready to hook into the server
-                string assemblyLocation = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+                string appPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-                ConfigurationHelper.Instance.AppPath = assemblyLocation;
+                ConfigurationHelper.Instance.AppPath = appPath;
                 ConfigurationHelper.Instance.RvtApp = application;
                 ConfigurationHelper.Instance.Initialize();
 
@@ -314,7 +314,7 @@ namespace Autodesk.LightboxDB
                     {
                         using (Transaction t = new Transaction(doc, Resources.String_UpgradeReferencesData))
                         {
-                            bool hasCachedIds = false;
+                            bool hasCreatedReference = false;
 
                             // Initializing references may write to the document, so the loop runs
                             // inside one transaction.
@@ -328,12 +328,12 @@ namespace Autodesk.LightboxDB
                                 ElementId typeId = doc?.GetElement(kvp.Key)?.GetTypeId();
                                 ExternalDataInstanceInfoCache.Add(doc, typeId, kvp.Key, projId, itemId, inst.DataSource);
 
-                                hasCachedIds |= InitializeLightboxReference(doc, inst);
+                                hasCreatedReference |= InitializeLightboxReference(doc, inst);
                             }
 
                             // With no reference created the transaction is never committed and
                             // rolls back on dispose, so opening a document adds no undo entry.
-                            if (hasCachedIds)
+                            if (hasCreatedReference)
                             {
                                 t.Commit();
                             }

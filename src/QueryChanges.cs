@@ -36,7 +36,7 @@ namespace Autodesk.LightboxDB
         {
             ChangeQueryResponse ret = new ChangeQueryResponse();
 
-            string strProjectName = RevitRepoStorageHelper.GetOrCreateLightboxProjectId(doc);
+            string strLBProjectId = RevitRepoStorageHelper.GetOrCreateLightboxProjectId(doc);
 
             var instProperties = inst.GetPropertiesInformation();
             string strExternalItemId = null;
@@ -44,17 +44,17 @@ namespace Autodesk.LightboxDB
             string strExternalProjectId = null;
             instProperties.TryGetValue(BIM360ExternalDataTypeServer.LinkProperties.HubId.ToString(), out strExternalProjectId);
 
-            IReferencesRepository referencesRepo = Engine.GetReferencesRepository(strProjectName);
+            IReferencesRepository referencesRepo = Engine.GetReferencesRepository(strLBProjectId);
             if (null != referencesRepo)
             {
                 int nRefId = referencesRepo.FindReferenceId(strExternalProjectId, strExternalItemId);
                 if (nRefId > -1)
                 {
-                    using (var uow = new UnitOfWork(strProjectName))
+                    using (var uow = new UnitOfWork(strLBProjectId))
                     {
                         try
                         {
-                            ret.Changes = await Engine.ChangesTracker.GetChangesStatusAsync(strProjectName, nRefId, new ChangesForAssociatedObjectsFilter(strProjectName, nRefId), targetVerToCompareWith);
+                            ret.Changes = await Engine.ChangesTracker.GetChangesStatusAsync(strLBProjectId, nRefId, new ChangesForAssociatedObjectsFilter(strLBProjectId, nRefId), targetVerToCompareWith);
                         }
                         catch (NucleusJobProcessingException ex)
                         {

@@ -827,7 +827,7 @@ namespace Autodesk.LightboxDB
 
             string strLBProjectId = GetOrCreateLightboxProjectId(doc);
 
-            LBData? fakeData = null;
+            LBData? lbData = null;
 
             string strDataPath = GetCentralDataPath(doc);
             if (!string.IsNullOrEmpty(strDataPath) && System.IO.File.Exists(strDataPath))
@@ -837,7 +837,7 @@ namespace Autodesk.LightboxDB
                     using (StreamReader file = File.OpenText(strDataPath))
                     {
                         JsonSerializer serializer = new JsonSerializer();
-                        fakeData = (LBData)serializer.Deserialize(file, typeof(LBData));
+                        lbData = (LBData)serializer.Deserialize(file, typeof(LBData));
                     }
                 }
                 catch (Exception ex)
@@ -847,13 +847,13 @@ namespace Autodesk.LightboxDB
                 }
             }
 
-            if (fakeData.HasValue)
+            if (lbData.HasValue)
             {
-                InitRepo(fakeData.Value.assocs, strLBProjectId);
-                InitRepo(fakeData.Value.refs, strLBProjectId);
-                InitRepo(fakeData.Value.rules, strLBProjectId);
-                InitRepo(fakeData.Value.changes, strLBProjectId);
-                InitRepo(fakeData.Value.groups, strLBProjectId);
+                InitRepo(lbData.Value.assocs, strLBProjectId);
+                InitRepo(lbData.Value.refs, strLBProjectId);
+                InitRepo(lbData.Value.rules, strLBProjectId);
+                InitRepo(lbData.Value.changes, strLBProjectId);
+                InitRepo(lbData.Value.groups, strLBProjectId);
                 bRet = true;
             }
 
@@ -872,14 +872,14 @@ namespace Autodesk.LightboxDB
             if (!string.IsNullOrEmpty(strDataPath))
             {
 
-                LBData fakeData = new LBData();
+                LBData lbData = new LBData();
 
                 string strLBProjectId = GetOrCreateLightboxProjectId(doc); ;
-                fillLBData<Association>(out fakeData.assocs, strLBProjectId);
-                fillLBData<Reference>(out fakeData.refs, strLBProjectId);
-                fillLBData<RulesSet>(out fakeData.rules, strLBProjectId);
-                fillLBData<ChangeInfo>(out fakeData.changes, strLBProjectId);
-                fillLBData<ElementsGroup>(out fakeData.groups, strLBProjectId);
+                fillLBData<Association>(out lbData.assocs, strLBProjectId);
+                fillLBData<Reference>(out lbData.refs, strLBProjectId);
+                fillLBData<RulesSet>(out lbData.rules, strLBProjectId);
+                fillLBData<ChangeInfo>(out lbData.changes, strLBProjectId);
+                fillLBData<ElementsGroup>(out lbData.groups, strLBProjectId);
 
 
                 try
@@ -887,7 +887,7 @@ namespace Autodesk.LightboxDB
                     using (StreamWriter file = new StreamWriter(strDataPath, false))
                     {
                         JsonSerializer serializer = new JsonSerializer();
-                        serializer.Serialize(file, fakeData);
+                        serializer.Serialize(file, lbData);
                     }
                 }
                 catch (Exception ex)

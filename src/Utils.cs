@@ -375,10 +375,10 @@ namespace Autodesk.LightboxDB
                                 }
                                 else
                                 {
-                                    int tmpVal = 0;
+                                    int externalRefVer = 0;
                                     // For linked elements, localElemId is replaced with the
                                     // external id from the linked model.
-                                    GetDataFor_Reference_ToExternalElement(doc, elemRef, out nRefId, out localElemId, out tmpVal);
+                                    GetDataFor_Reference_ToExternalElement(doc, elemRef, out nRefId, out localElemId, out externalRefVer);
                                 }
 
                                 // A reference id that does not resolve, such as the -1 default,

@@ -802,8 +802,8 @@ namespace Autodesk.LightboxDB.WorkSharing
                         // A record that fails to deserialize stops the loop for that repo; records
                         // read before it are kept, and the rest are skipped with only a debug
                         // warning.
-                        T str = JsonConvert.DeserializeObject<T>(kv.Value);
-                        if (null != str) { add.Add(str); }
+                        T entity = JsonConvert.DeserializeObject<T>(kv.Value);
+                        if (null != entity) { add.Add(entity); }
                     }
                 }
                 catch (Exception e)
@@ -820,9 +820,9 @@ namespace Autodesk.LightboxDB.WorkSharing
                 {
                     foreach (var kv in retMod)
                     {
-                        var str = JsonConvert.DeserializeObject<T>(kv.Value);
+                        var entity = JsonConvert.DeserializeObject<T>(kv.Value);
 
-                        if (null != str) { mod.Add(str); }
+                        if (null != entity) { mod.Add(entity); }
                     }
                 }
                 catch (Exception e)
@@ -839,9 +839,9 @@ namespace Autodesk.LightboxDB.WorkSharing
                 {
                     foreach (var kv in retDel)
                     {
-                        T str = JsonConvert.DeserializeObject<T>(kv.Value);
+                        T entity = JsonConvert.DeserializeObject<T>(kv.Value);
 
-                        if (null != str) { del.Add(str); }
+                        if (null != entity) { del.Add(entity); }
                     }
                 }
                 catch (Exception e)
