@@ -301,7 +301,7 @@ namespace Autodesk.LightboxDB
         {
             IList<Reference> counterparts = new List<Reference>();
             
-            if (null == doc || null == elemRef || null == elemRef)
+            if (null == doc || null == elemRef)
             {
                 return counterparts;
             }
@@ -393,7 +393,7 @@ namespace Autodesk.LightboxDB
             localCounterparts = new List<Reference>();
             externalCounterparts = new Dictionary<ElementId, HashSet<string>>();
 
-            if (null != doc && null != elemRef && null != elemRef)
+            if (null != doc && null != elemRef)
             {
                 Element elem = doc.GetElement(elemRef.ElementId);
                 if (null != elem)

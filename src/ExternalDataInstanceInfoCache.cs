@@ -101,7 +101,7 @@ namespace Autodesk.LightboxDB
                     HashSet<ElementId> setInstances = null;
                     if (heTypeInstances.TryGetValue(typeId, out setInstances) == true)
                     {
-                        heTypeInstances[typeId].Remove(instanceId);
+                        setInstances.Remove(instanceId);
                     }
                 }
             }

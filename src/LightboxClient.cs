@@ -17,10 +17,7 @@ namespace Autodesk.LightboxDB
                 return Authenticator.Instance.IsUsingStagingServer() ? LightboxCore.ServiceEnvironment.Staging : LightboxCore.ServiceEnvironment.Production; 
             } 
         }
-        /// <summary>
-        /// Timeout is a double; the float literal is widened to 10.0.
-        /// </summary>
-        public double Timeout { get { return 10.0f; } }
+        public double Timeout { get { return 10.0; } }
     }
 
     class LightboxClient : ILightboxClient

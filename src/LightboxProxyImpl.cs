@@ -87,8 +87,7 @@ namespace Autodesk.LightboxDB
 
             ChangeQueryResponse response = System.Threading.Tasks.Task.Run(async () =>
             {
-                var resp = await QueryChangesRequestHelper.Query(doc, edi, targetVer);
-                return resp;
+                return await QueryChangesRequestHelper.Query(doc, edi, targetVer);
             }).Result;
 
             // If the query failed, Changes is null. The link is still updated; only the repository
@@ -101,9 +100,7 @@ namespace Autodesk.LightboxDB
 
             dataToUpdate.ChangesData = dataToAdd;
 
-            bool result = CommitChangedData(doc, dataToUpdate, false);
-
-            return result;
+            return CommitChangedData(doc, dataToUpdate, false);
         }
 
         /// <summary>
@@ -206,9 +203,8 @@ namespace Autodesk.LightboxDB
                     InstanceUpdateData front = qInstData.Peek();
                     if (null != front.ChangesData && null != front.InstanceData)
                     {
-                        InstanceUpdateData instanceUpdateData = qInstData.Dequeue();
-                        CommitChangedData(doc, instanceUpdateData, true);
-                        dataToUpdate = instanceUpdateData;
+                        dataToUpdate = qInstData.Dequeue();
+                        CommitChangedData(doc, dataToUpdate, true);
                     }
                 }
             }

@@ -874,7 +874,7 @@ namespace Autodesk.LightboxDB
 
                 LBData lbData = new LBData();
 
-                string strLBProjectId = GetOrCreateLightboxProjectId(doc); ;
+                string strLBProjectId = GetOrCreateLightboxProjectId(doc);
                 fillLBData<Association>(out lbData.assocs, strLBProjectId);
                 fillLBData<Reference>(out lbData.refs, strLBProjectId);
                 fillLBData<RulesSet>(out lbData.rules, strLBProjectId);

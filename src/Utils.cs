@@ -251,7 +251,7 @@ namespace Autodesk.LightboxDB
             if (elem != null && elem.Category != null)
             {
                 // Elements without a category, or null elements, are never treated as analytical.
-                BuiltInCategory bic = (BuiltInCategory)elem.Category.BuiltInCategory;
+                BuiltInCategory bic = elem.Category.BuiltInCategory;
                 if (BuiltInCategory.OST_AnalyticalNodes == bic ||
                     BuiltInCategory.OST_AnalyticalMembers == bic)
                 {
@@ -272,7 +272,7 @@ namespace Autodesk.LightboxDB
 
             if (elem != null && elem.Category != null)
             {
-                switch ((BuiltInCategory)elem.Category.BuiltInCategory)
+                switch (elem.Category.BuiltInCategory)
                 {
                     case BuiltInCategory.OST_StructuralColumns:
                     case BuiltInCategory.OST_StructuralFraming:
