@@ -130,31 +130,27 @@ namespace Autodesk.LightboxDB.WorkSharing
 
             // Without local storage, the central data is kept unchanged, with only the
             // associations to deleted elements removed.
-            if (null != _localStorage)
-            {
+            if (null == _localStorage) { return; }
 
-                LoadLocalChanges(out _assocAdd, out _assocMod, out _assocDel);
-                LoadLocalChanges(out _refAdd, out _refMod, out _refDel);
-                LoadLocalChanges(out _rsAdd, out _rsMod, out _rsDel);
-                LoadLocalChanges(out _ciAdd, out _ciMod, out _ciDel);
-                LoadLocalChanges(out _egAdd, out _egMod, out _egDel);
+            LoadLocalChanges(out _assocAdd, out _assocMod, out _assocDel);
+            LoadLocalChanges(out _refAdd, out _refMod, out _refDel);
+            LoadLocalChanges(out _rsAdd, out _rsMod, out _rsDel);
+            LoadLocalChanges(out _ciAdd, out _ciMod, out _ciDel);
+            LoadLocalChanges(out _egAdd, out _egMod, out _egDel);
 
-                // The order matters: rules sets are merged first because their merge remaps ids
-                // inside the local reference and association records, references then remap ids
-                // inside the local association and change records, and element groups remap ids
-                // in associations too; associations and changes are then taken into central with
-                // the remapped ids.
-                MergeRulesSets();
-                MergeReferences();
-                // Associations deleted here leave central first, so a group deleted with them is
-                // not taken for one still in use.
-                _assocCentral.RemoveRange(_assocDel);
-                MergeElementsGroups();
-                MergeAssociations();
-                MergeChanges();
-            }
-
-            if (null == _localStorage) { return; } // Nothing is stored to clear or overwrite
+            // The order matters: rules sets are merged first because their merge remaps ids
+            // inside the local reference and association records, references then remap ids
+            // inside the local association and change records, and element groups remap ids
+            // in associations too; associations and changes are then taken into central with
+            // the remapped ids.
+            MergeRulesSets();
+            MergeReferences();
+            // Associations deleted here leave central first, so a group deleted with them is
+            // not taken for one still in use.
+            _assocCentral.RemoveRange(_assocDel);
+            MergeElementsGroups();
+            MergeAssociations();
+            MergeChanges();
 
             // Clearing the local repos before committing makes the merged central data replace the
             // local data rather than be added on top of it.
